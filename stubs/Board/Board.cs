@@ -15,6 +15,7 @@ namespace BoardStub
     {
         const byte STX = 2, ACK = 6, NAK = 0x15;
         const int PageSize = 1024;
+        const uint Mark = 1; // B50: the line speed that the board sets while the port stays open
 
         public readonly bool[,] Screen = new bool[64, 128];
         public readonly byte[] Flash = Enumerable.Repeat((byte) 0xFF, 256 * PageSize).ToArray();
@@ -41,6 +42,7 @@ namespace BoardStub
             byte[] termios = new byte[64];
             tcgetattr(fd, termios);
             cfmakeraw(termios);
+            cfsetspeed(termios, Mark);
             tcsetattr(fd, 0, termios);
             foreach (string name in new[] { "COM3", "COM17" })
             {
@@ -302,6 +304,11 @@ namespace BoardStub
                     throw new TimeoutException();
                 }
 
+                if (OpenedAgain())
+                {
+                    throw new IOException("port opened again");
+                }
+
                 int n = read(fd, part, (IntPtr) (count - got));
                 if (n < 0 && Marshal.GetLastWin32Error() == 4)
                 {
@@ -318,6 +325,22 @@ namespace BoardStub
             }
 
             return buf;
+        }
+
+        // Mono sets the line's speed each time it opens the port: a speed other than the mark tells
+        // that the port was closed and opened again, even where the close went by too fast to read EIO.
+        bool OpenedAgain()
+        {
+            byte[] termios = new byte[64];
+            tcgetattr(fd, termios);
+            if (cfgetispeed(termios) == Mark)
+            {
+                return false;
+            }
+
+            cfsetspeed(termios, Mark);
+            tcsetattr(fd, 0, termios);
+            return true;
         }
 
         void Send(params byte[] data)
@@ -341,6 +364,8 @@ namespace BoardStub
         [DllImport("libc")] static extern IntPtr ptsname(int fd);
         [DllImport("libc")] static extern int tcgetattr(int fd, byte[] termios);
         [DllImport("libc")] static extern void cfmakeraw(byte[] termios);
+        [DllImport("libc")] static extern int cfsetspeed(byte[] termios, uint speed);
+        [DllImport("libc")] static extern uint cfgetispeed(byte[] termios);
         [DllImport("libc")] static extern int tcsetattr(int fd, int when, byte[] termios);
         [DllImport("libc")] static extern int symlink(string target, string link);
         [DllImport("libc")] static extern int unlink(string path);
