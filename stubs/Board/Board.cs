@@ -104,8 +104,7 @@ namespace BoardStub
 
             if (mode == 0)
             {
-                log.WriteLine("unknown command " + BitConverter.ToString(head) + ": NAK");
-                Send(NAK);
+                Refuse("unknown command " + BitConverter.ToString(head));
                 return;
             }
 
@@ -115,8 +114,7 @@ namespace BoardStub
             string what = new[] { "", "read page", "write page", "block erase" }[mode];
             if (blk[blk.Length - 1] != Sum(blk, blk.Length - 1) || addr + size > Flash.Length)
             {
-                log.WriteLine($"{what} at 0x{addr:X5}, {size} bytes: wrong checksum or beyond the memory, NAK");
-                Send(NAK);
+                Refuse($"{what} at 0x{addr:X5}, {size} bytes: wrong checksum or beyond the memory");
                 return;
             }
 
@@ -130,8 +128,7 @@ namespace BoardStub
                 byte[] data = Read(size + 1, 2000);
                 if (data[size] != Sum(data, size))
                 {
-                    log.WriteLine($"{what} at 0x{addr:X5}, {size} bytes: wrong checksum, NAK");
-                    Send(NAK);
+                    Refuse($"{what} at 0x{addr:X5}, {size} bytes: wrong checksum");
                     return;
                 }
 
@@ -140,7 +137,7 @@ namespace BoardStub
             }
             else
             {
-                Array.Copy(Enumerable.Repeat((byte) 0xFF, size).ToArray(), 0, Flash, addr, size);
+                Erase(addr, size);
                 Send(ACK);
             }
 
@@ -165,7 +162,7 @@ namespace BoardStub
                     return true;
                 case 0x5004:
                     mode = 0;
-                    Array.Copy(Enumerable.Repeat((byte) 0xFF, Flash.Length).ToArray(), Flash, Flash.Length);
+                    Erase(0, Flash.Length);
                     Send(ACK);
                     log.WriteLine($"chip erase, {Flash.Length} bytes");
                     return true;
@@ -187,8 +184,7 @@ namespace BoardStub
             int row = p[0], col = p[1], bpb = p[2], hL = p[3], size = p[4] | p[5] << 8;
             if (p[6] != Sum(p, 6) || size != bpb * hL || row + hL > 64 || col + bpb * 8 > 128)
             {
-                log.WriteLine($"show bitmap at {row},{col}, {bpb}x{hL} bytes: wrong checksum or off the screen, NAK");
-                Send(NAK);
+                Refuse($"show bitmap at {row},{col}, {bpb}x{hL} bytes: wrong checksum or off the screen");
                 return;
             }
 
@@ -196,8 +192,7 @@ namespace BoardStub
             byte[] data = Read(size + 1, 2000);
             if (data[size] != Sum(data, size))
             {
-                log.WriteLine($"show bitmap at {row},{col}: wrong checksum, NAK");
-                Send(NAK);
+                Refuse($"show bitmap at {row},{col}: wrong checksum");
                 return;
             }
 
@@ -234,8 +229,7 @@ namespace BoardStub
                 byte[] data = new[] { first }.Concat(Read(PageSize, 2000)).ToArray();
                 if (data[PageSize] != Sum(data, PageSize))
                 {
-                    log.WriteLine($"image page {page}: wrong checksum, NAK");
-                    Send(NAK);
+                    Refuse($"image page {page}: wrong checksum");
                     continue;
                 }
 
@@ -244,6 +238,20 @@ namespace BoardStub
                 log.WriteLine($"image page {page} stored at 0x{addr:X5}, {PageSize} bytes");
                 page++;
             }
+        }
+
+        void Erase(int addr, int size)
+        {
+            for (int i = addr; i < addr + size; i++)
+            {
+                Flash[i] = 0xFF;
+            }
+        }
+
+        void Refuse(string what)
+        {
+            log.WriteLine(what + ": NAK");
+            Send(NAK);
         }
 
         void PrintScreen()
