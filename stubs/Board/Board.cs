@@ -18,7 +18,7 @@ namespace BoardStub
         const uint Mark = 1; // B50: the line speed that the board sets while the port stays open
 
         public readonly bool[,] Screen = new bool[64, 128];
-        public readonly byte[] Flash = Enumerable.Repeat((byte) 0xFF, 256 * PageSize).ToArray();
+        public readonly byte[] Flash = new byte[256 * PageSize];
 
         readonly TextWriter log;
         int fd;
@@ -27,6 +27,7 @@ namespace BoardStub
         public Board(TextWriter log)
         {
             this.log = log;
+            Erase(0, Flash.Length);
         }
 
         // Opens a pseudo-terminal, links COM3 and COM17 in folder to it and serves it on a background thread.
